@@ -3,7 +3,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
     /// <summary>
     /// Application constants.
     /// </summary>
-    public static class Constants
+    public static partial class Constants
     {
         /// <summary>
         /// Folder name for Real Time Stats data

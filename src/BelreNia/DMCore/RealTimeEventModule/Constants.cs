@@ -6,10 +6,9 @@ namespace BelreNia.DMCore.RealTimeEventModule
     /// Shared names for folders, registry keys and event fields. They are used as keys and names,
     /// so their exact spelling and case matter.
     /// </summary>
-    sealed class Constants
+    static partial class Constants
     {
         #region Constants
-        public static readonly String RealTimeStatsDataFolder = "RealTimeStats";
         public static readonly String EvritraDataFolder = "Evritra";
         public static readonly String ErrorLogFileName = "QualityStatsErrors";
         /// <summary>
@@ -54,13 +53,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public static readonly String Country = "Country";
         public static readonly String Locale = "Locale";
         public static readonly String SessionID = "SessionID";
-        public static readonly String EventName = "EventName";
-        public static readonly String EventCategory = "EventCategory";
-        public static readonly String EventSubCategory = "EventSubCategory";
         public static readonly String EventPriority = "EventPriority";
-        public static readonly String EventCount = "EventCount";
-        public static readonly String EventTime = "EventTime";
-        public static readonly String EventEndTime = "EventEndTime";
         #endregion
         internal static class ADConstants
         {

@@ -115,10 +115,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 if (mEvritraCloudAPI == null) return false;
 
                 var status = mEvritraCloudAPI.ReportEventWaited(eventName, eventData, null, null);
-                // Every status other than Success is reported as false.
+                // Every status other than SuccessfullySent is reported as false.
                 switch (status)
                 {
-                    case (ReportEventStatus.Success):
+                    case (ReportEventStatus.SuccessfullySent):
                         Logger.Log(Logger.LogSeverity.Info, "Success to report this metric event " + eventName);
                         return true;
                     default:

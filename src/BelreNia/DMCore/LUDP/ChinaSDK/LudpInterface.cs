@@ -22,7 +22,7 @@ namespace BelreNia.DMCore.LUDP.ChinaSDK
             // The buffer is freed right after the call, so the configuration is valid only while
             // initialize2 runs.
             var configPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(LUDP_CONFIG)));
-            Marshal.StructureToPtr(config, configPointer, true);
+            Marshal.StructureToPtr(config, configPointer, false);
             var result = PInvokeHelper.initialize.Invoke(hWnd, configPointer);
             Marshal.FreeHGlobal(configPointer);
             return result;
