@@ -31,7 +31,7 @@ namespace DMCore.Tests
 
         public TestEnvironment()
         {
-            Directory.CreateDirectory(Root);
+            Directory.CreateDirectory(Path.Combine(Root, "home"));
             Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
