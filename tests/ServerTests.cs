@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using BelreNia.DMCore.RealTimeEventModule;
+using BelreNia.DMCore.Utilities;
+using Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration;
+using Evritra.Modern.Plugins.BelreNia.DMCore.ErrorReporting;
+using Evritra.Servers;
+using Xunit;
+
+namespace DMCore.Tests
+{
+    [Collection("DMCore")]
+    public class ServerTests
+    {
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void ConfigDownloadKeepsOnlyTrustedNewFiles()
+        {
+            string served = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "served")).FullName;
+            string target = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "downloaded")).FullName;
+            string servedFile = Path.Combine(served, ConfigFileDownloader.XmlFileName);
+            string storedFile = Path.Combine(target, ConfigFileDownloader.XmlFileName);
+            TestEnvironment.Sign(TestEnvironment.ConfigXml("DebugLevel=2")).Save(servedFile);
+            File.SetLastWriteTimeUtc(servedFile, new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc));
+            File.WriteAllText(Path.Combine(target, "ldiconfig-2.7.xml"), "old");
+            var downloader = new ConfigFileDownloader(new ErrorReportingAgent("ServerTests"));
+            int port = FreePort();
+
+            using (var server = new MetricsServer(port, served, RealTimeEventEngine.Sha512_Salt))
+            {
+                server.Start();
+                string url = server.BaseUrl + ConfigFileDownloader.XmlFileName;
+                DateTime lastModified = DateTime.MinValue;
+                Assert.Equal(DownloadConfigFileResult.Success, downloader.DownloadFile(url, target, ConfigFileDownloader.XmlFileName, ref lastModified));
+                Assert.Equal(new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc), lastModified.ToUniversalTime());
+                Assert.Equal(File.ReadAllText(servedFile), File.ReadAllText(storedFile));
+                Assert.Equal(new[] { storedFile }, Directory.GetFiles(target));
+
+                Assert.Equal(DownloadConfigFileResult.NotModified, downloader.DownloadFile(url, target, ConfigFileDownloader.XmlFileName, ref lastModified));
+
+                var tampered = new XmlDocument { PreserveWhitespace = true };
+                tampered.Load(servedFile);
+                tampered.SelectSingleNode("//Setting").InnerText = "0";
+                tampered.Save(servedFile);
+                File.SetLastWriteTimeUtc(servedFile, new DateTime(2026, 3, 5, 0, 0, 0, DateTimeKind.Utc));
+                DateTime previous = lastModified;
+                Assert.Equal(DownloadConfigFileResult.Untrusted, downloader.DownloadFile(url, target, ConfigFileDownloader.XmlFileName, ref lastModified));
+                Assert.Equal(previous, lastModified);
+                Assert.Contains(">2<", File.ReadAllText(storedFile));
+            }
+
+            DateTime none = DateTime.MinValue;
+            Assert.Equal(DownloadConfigFileResult.ServerCannotBeFound, downloader.DownloadFile("http://127.0.0.1:" + port + "/" + ConfigFileDownloader.XmlFileName, target, ConfigFileDownloader.XmlFileName, ref none));
+            Assert.Equal(DownloadConfigFileResult.Failed, downloader.DownloadFile("not a url", target, ConfigFileDownloader.XmlFileName, ref none));
+        }
+
+        [Fact]
+        public void RealTimeEventsRegisterReportCacheAndResend()
+        {
+            int port = FreePort();
+            const string belreNiaKey = @"SOFTWARE\Evritra\BelreNia";
+            RegistryEx.HKLM.X64.Set(belreNiaKey, "TestUrl", "http://127.0.0.1:" + port + "/upe/data/producer/realtime/realtime/report");
+            RegistryEx.HKLM.X64.Set(belreNiaKey, "RegisterDeviceUrlTest", "http://127.0.0.1:" + port + "/upe/auth/registerDevice");
+            CredentialMethods.PutCredential("");
+            var manager = RealTimeEventEngineManager.GetInstance();
+            string cacheFile = Path.Combine(TestEnvironment.PluginData, "RealTimeStatsData", "repo2_unsent.txt");
+            var server = new MetricsServer(port, TestEnvironment.Root, RealTimeEventEngine.Sha512_Salt);
+            try
+            {
+                server.Start();
+                Assert.True(manager.CallReportEventWaited("name", new Dictionary<string, string> { { "mode", "tablet" } }));
+                Assert.Equal(1, server.RegistrationCount);
+                Assert.Equal(128, CredentialMethods.GetCredential().Split(',')[1].Length);
+                ReportedEvent sent = server.Events.Single();
+                Assert.Equal("name", sent.Name);
+                Assert.Equal("tablet", sent.Data["mode"]);
+
+                server.Stop();
+                Assert.False(manager.CallReportEventWaited("offline", new Dictionary<string, string> { { "mode", "laptop" } }));
+                Assert.Contains("offline", File.ReadAllText(cacheFile));
+
+                server.Start();
+                Assert.True(manager.ResetData());
+                Assert.Equal("offline", server.Events.Last().Name);
+                Assert.False(File.Exists(cacheFile));
+                server.Stop();
+
+                // A server that does not know this device refuses the report.
+                server = new MetricsServer(port, TestEnvironment.Root, RealTimeEventEngine.Sha512_Salt);
+                server.Start();
+                Assert.False(manager.CallReportEventWaited("refused", null));
+                Assert.Empty(server.Events);
+                Assert.NotEqual(128, CredentialMethods.GetCredential().Split(',')[1].Length);
+                Assert.True(manager.CallReportEventWaited("again", null));
+                Assert.Equal(1, server.RegistrationCount);
+                Assert.Equal("again", server.Events.Last().Name);
+            }
+            finally
+            {
+                server.Stop();
+                RegistryEx.HKLM.X64.DeleteSubKeyTree(@"SOFTWARE\Evritra", "BelreNia");
+            }
+        }
+    }
+}
