@@ -115,8 +115,8 @@ namespace BelreNia.DMCore.USB
         #region Public Methods
 
         /// <summary>
-        /// Removes any cached row with the same key and rewrites the file from the cache when one
-        /// was removed. Then it appends the new row under the composite key.
+        /// Removes any row with the same key and rewrites the file from the cache when one was
+        /// removed. Then it appends the new row under the composite key.
         /// </summary>
         public void SaveUSBInformationInMappingFile(USBDeviceInfo device, int vid, int pid)
         {
@@ -129,6 +129,9 @@ namespace BelreNia.DMCore.USB
                 lockTaken = true;
                 
                     string keyName = GetKeyName(vid, pid, device.DeviceID);
+                    // Each save empties the cache, so the rows on file are read before matching.
+                    if (cacheUsbDeviceInfo == null || cacheUsbDeviceInfo.Count == 0)
+                        LoadUSBMappingFile();
                     if (cacheUsbDeviceInfo != null && cacheUsbDeviceInfo.Count > 0)
                     {
                         // Rows are stored under the composite key from GetKeyName, not the raw

@@ -51,7 +51,8 @@ namespace BelreNia.DMCore.RealTimeEventModule.Json
                 using (var stream = new MemoryStream(System.Text.Encoding.Unicode.GetBytes(rawJson)))
                 {
                     // constructing the deserializer object and passing the expected type in the constructor
-                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
+                    // The same format Serialize writes, so dictionaries are read from plain objects.
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
                     
                     // deserializing the stream object with the help of the serializer
                     requestInfo = (T)serializer.ReadObject(stream);

@@ -51,7 +51,8 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.Serializers
             {
                 using (var memStream = new MemoryStream(Encoding.Unicode.GetBytes(rawJson)))
                 {
-                    var ser = new DataContractJsonSerializer(typeof(T));
+                    // The same format Serialize writes, so dictionaries are read from plain objects.
+                    var ser = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
                     device = (T)ser.ReadObject(memStream);
                 }
             }
