@@ -70,6 +70,8 @@ namespace DMCore.Tests
             Assert.Equal("81XY|IdeaPad Slim 5|Idea|IdeaPad", string.Join("|", device["d_mtm"], device["d_fam"], device["d_brand"], device["d_subbrand"]));
             Assert.Equal(RealTimeEventEngine.HashData("BOARDSERIAL"), device["d_id"]);
             Assert.Equal(64, device["d_id"].Length);
+            // No Windows version in the registry: the defaults, build included.
+            Assert.Equal("Other 10.0.0", device["d_os"] + " " + device["d_osver"]);
         }
 
         [Fact]

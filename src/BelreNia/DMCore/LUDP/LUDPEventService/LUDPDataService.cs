@@ -285,7 +285,7 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
                 }
 
                 // Example: major 10, minor 0 and build "19045" give "10.0.19045".
-                return osMajorVersion + "." + osMinorVersion + "." + buildNumber;
+                return osMajorVersion + "." + osMinorVersion + "." + osBuildVersion;
             }
             catch (Exception ex)
             {
