@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BelreNia.DMCore.LUDP;
@@ -19,12 +17,6 @@ namespace DMCore.Tests
     [Collection("DMCore")]
     public class EventReportingTests
     {
-        public static Dictionary<string, string> ReadJsonObject(string json)
-        {
-            var serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-            return (Dictionary<string, string>)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
-        }
-
         [Fact]
         public void EventIsRecordedWithItsNameDataCategoryAndPriority()
         {
@@ -68,7 +60,7 @@ namespace DMCore.Tests
                 string log = (string)domain.GetData("log");
                 Match call = Regex.Match(log, @"LUDP trackEvent2 category=Software action=Usage label=Tablet value=0 device_info=(\{.*?\}) events=(\{.*\})");
                 Assert.True(call.Success, log);
-                Assert.Equal("CN", ReadJsonObject(call.Groups[1].Value)["d_geo"]);
+                Assert.Equal("CN", TestEnvironment.ReadJsonObject(call.Groups[1].Value)["d_geo"]);
                 string events = call.Groups[2].Value;
                 Assert.Contains("\"e_name\":\"Tablet\"", events);
                 Assert.Contains("\"e_cnt\":\"3\"", events);

@@ -46,7 +46,7 @@ namespace DMCore.Tests
     public class ModulePipelineTests
     {
         [Fact]
-        public void ModuleSendsItsRecordsOnceADayAndCollectsOnSchedule()
+        public async System.Threading.Tasks.Task ModuleSendsItsRecordsOnceADayAndCollectsOnSchedule()
         {
             TestEnvironment.UseConfig("ReportUsageStatistics=true");
             TestEnvironment.TakeQualityStatsEvents();
@@ -60,7 +60,7 @@ namespace DMCore.Tests
             module.WriteNewRecord("app=editor;minutes=5");
             module.WriteNewRecord("-=none");
             module.WriteNewRecord("app=browser;minutes=7");
-            module.ProcessModuleAsync().Wait();
+            await module.ProcessModuleAsync();
 
             List<Evritra.QualityStats.QualityStatsEvent> sent = TestEnvironment.TakeQualityStatsEvents();
             Assert.Equal(new[] { "editor", "browser" }, sent.Select(e => e.Data["app"]));
@@ -69,7 +69,7 @@ namespace DMCore.Tests
             Assert.InRange(settings.GetLastTransmitDate("SampleModule"), DateTime.Now.AddMinutes(-1), DateTime.Now);
 
             module.WriteNewRecord("app=player;minutes=1");
-            module.ProcessModuleAsync().Wait();
+            await module.ProcessModuleAsync();
             Assert.Empty(TestEnvironment.TakeQualityStatsEvents());
         }
     }

@@ -104,6 +104,15 @@ namespace DMCore.Tests
             DeviceMetricsSystemConfigAgent.Instance.LoadDeviceMetricsConfigFile();
         }
 
+        /// <summary>
+        /// A JSON object of strings.
+        /// </summary>
+        public static Dictionary<string, string> ReadJsonObject(string json)
+        {
+            var serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+            return (Dictionary<string, string>)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+        }
+
         public static string QualityStatsFile
         {
             get { return Path.Combine(PluginData, "Preload", EvritraQualityStats.EventsFileName); }

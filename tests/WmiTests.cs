@@ -65,7 +65,7 @@ namespace DMCore.Tests
                 .Concat(Structure(127, 4, new Dictionary<int, byte>())).ToArray();
             UseRepository(@"root\WMI|MSSMBios_RawSMBiosTables|SMBiosData=" + Convert.ToBase64String(table));
 
-            Dictionary<string, string> device = EventReportingTests.ReadJsonObject(new LUDPDataService().CreateDeviceInfo().Item2);
+            Dictionary<string, string> device = TestEnvironment.ReadJsonObject(new LUDPDataService().CreateDeviceInfo().Item2);
 
             Assert.Equal("81XY|IdeaPad Slim 5|Idea|IdeaPad", string.Join("|", device["d_mtm"], device["d_fam"], device["d_brand"], device["d_subbrand"]));
             Assert.Equal(RealTimeEventEngine.HashData("BOARDSERIAL"), device["d_id"]);
@@ -138,7 +138,7 @@ namespace DMCore.Tests
             Assert.Equal(new[] { "PHYSICALDRIVE0:4", "PHYSICALDRIVE1:3" }, disks.Select(d => d.DeviceID + ":" + d.DiskType));
             Assert.All(disks, d => Assert.InRange(long.Parse(d.FreeSpace), free * 99 / 100, free * 101 / 100));
             Assert.Equal("True", RegistryEx.HKLM.X64.GetStr(SmartMessagingKey, "LowDriveSpace"));
-            Assert.Empty(TestEnvironment.TakeQualityStatsEvents().Where(e => e.Name == "Error"));
+            Assert.DoesNotContain(TestEnvironment.TakeQualityStatsEvents(), e => e.Name == "Error");
 
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
             Assert.Empty(agent.GetDiskData());
