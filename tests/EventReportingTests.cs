@@ -60,7 +60,7 @@ namespace DMCore.Tests
                 string log = (string)domain.GetData("log");
                 Match call = Regex.Match(log, @"LUDP trackEvent2 category=Software action=Usage label=Tablet value=0 device_info=(\{.*?\}) events=(\{.*\})");
                 Assert.True(call.Success, log);
-                Assert.Equal("CN", TestEnvironment.ReadJsonObject(call.Groups[1].Value)["d_geo"]);
+                Assert.Equal("CN", TestEnvironment.ReadJson<Dictionary<string, string>>(call.Groups[1].Value)["d_geo"]);
                 string events = call.Groups[2].Value;
                 Assert.Contains("\"e_name\":\"Tablet\"", events);
                 Assert.Contains("\"e_cnt\":\"3\"", events);

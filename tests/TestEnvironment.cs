@@ -105,12 +105,12 @@ namespace DMCore.Tests
         }
 
         /// <summary>
-        /// A JSON object of strings.
+        /// Reads JSON whose dictionaries are plain objects.
         /// </summary>
-        public static Dictionary<string, string> ReadJsonObject(string json)
+        public static T ReadJson<T>(string json)
         {
-            var serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-            return (Dictionary<string, string>)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+            var serializer = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+            return (T)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
         }
 
         public static string QualityStatsFile
@@ -126,11 +126,7 @@ namespace DMCore.Tests
             var events = new List<QualityStatsEvent>();
             if (File.Exists(QualityStatsFile))
             {
-                var serializer = new DataContractJsonSerializer(typeof(QualityStatsEvent), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-                foreach (string line in File.ReadAllLines(QualityStatsFile).Where(l => l.Length > 0))
-                {
-                    events.Add((QualityStatsEvent)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(line))));
-                }
+                events.AddRange(File.ReadAllLines(QualityStatsFile).Where(l => l.Length > 0).Select(ReadJson<QualityStatsEvent>));
                 File.Delete(QualityStatsFile);
             }
             return events;

@@ -65,7 +65,7 @@ namespace DMCore.Tests
                 .Concat(Structure(127, 4, new Dictionary<int, byte>())).ToArray();
             UseRepository(@"root\WMI|MSSMBios_RawSMBiosTables|SMBiosData=" + Convert.ToBase64String(table));
 
-            Dictionary<string, string> device = TestEnvironment.ReadJsonObject(new LUDPDataService().CreateDeviceInfo().Item2);
+            Dictionary<string, string> device = TestEnvironment.ReadJson<Dictionary<string, string>>(new LUDPDataService().CreateDeviceInfo().Item2);
 
             Assert.Equal("81XY|IdeaPad Slim 5|Idea|IdeaPad", string.Join("|", device["d_mtm"], device["d_fam"], device["d_brand"], device["d_subbrand"]));
             Assert.Equal(RealTimeEventEngine.HashData("BOARDSERIAL"), device["d_id"]);
