@@ -24,6 +24,9 @@ namespace DMCore.Tests
                 Assert.Equal("alpha", registry.GetStr(source, "Name"));
                 Assert.Null(registry.GetStr(source, "Count"));
                 Assert.Equal(7, registry.Get(source, "Count"));
+                Assert.True(registry.Set(target, new[] { "Size" }, new[] { "8" }, Microsoft.Win32.RegistryValueKind.DWord));
+                Assert.Equal(8, registry.Get(target, "Size"));
+                Assert.True(registry.DeleteSubKeyTree(@"SOFTWARE\HelperTests", "Target"));
                 Assert.Equal(new[] { "alpha", null, "" }, registry.GetStr(source, new[] { "Name", "Missing", "Empty" }));
                 Assert.Null(registry.GetStr(source, new[] { "Missing" }));
                 Assert.Null(registry.GetStr(@"SOFTWARE\HelperTests\None", "Name"));
@@ -33,6 +36,7 @@ namespace DMCore.Tests
                 Assert.True(registry.Copy(source, target, registry, new[] { "Skip" }));
                 Assert.Equal(new[] { "Empty", "Name" }, Sorted(registry.GetStr(target)));
                 Assert.False(registry.Copy(@"SOFTWARE\HelperTests\None", target, registry));
+                Assert.False(registry.Copy(source, target, new ReadOnlyRegistry()));
 
                 Assert.True(registry.Delete(target, "Name"));
                 Assert.False(registry.Delete(target, "Name"));
@@ -45,6 +49,17 @@ namespace DMCore.Tests
             finally
             {
                 registry.DeleteSubKeyTree("SOFTWARE", "HelperTests");
+            }
+        }
+
+        /// <summary>
+        /// A registry that can be read but refuses every write.
+        /// </summary>
+        private sealed class ReadOnlyRegistry : RegistryBase
+        {
+            public override Microsoft.Win32.RegistryKey GetKey(bool bOpen = false)
+            {
+                return bOpen ? null : Microsoft.Win32.Registry.LocalMachine;
             }
         }
 

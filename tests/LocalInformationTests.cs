@@ -143,7 +143,21 @@ namespace DMCore.Tests
             USBDeviceInfo device = mapping.GetUSBDetailsFromMappingFile(key);
             Assert.Equal("Reader- SD|unknown|usbstor", device.Name + "|" + device.Type + "|" + device.Service);
             Assert.Equal(2, mapping.LoadUSBMappingFile().Count);
-            Assert.Single(File.ReadAllLines(Path.Combine(TestEnvironment.PluginData, "AppUsageMonitor", "USB_Mapping.csv")), l => l.StartsWith(key));
+            string mappingFile = Path.Combine(TestEnvironment.PluginData, "AppUsageMonitor", "USB_Mapping.csv");
+            Assert.Single(File.ReadAllLines(mappingFile), l => l.StartsWith(key));
+
+            // A row another process wrote after this one loaded the file survives the next save.
+            File.AppendAllText(mappingFile, "VID_0009&PID_0009&ELSE,Camera,unknown,unknown,unknown,unknown" + Environment.NewLine);
+            mapping.SaveUSBInformationInMappingFile(new USBDeviceInfo { DeviceID = path.pnpDeviceID, Name = "Reader" }, path.vid, path.pid);
+            Assert.Equal("Camera", mapping.GetUSBDetailsFromMappingFile("VID_0009&PID_0009&ELSE").Name);
+
+            // A process that ended holding the file's mutex leaves it abandoned; the next wait takes it and lets it go.
+            var crashed = new System.Threading.Thread(() => new System.Threading.Mutex(false, "4D6A5970-E33A-41AF-8748-485F78C72B27").WaitOne());
+            crashed.Start();
+            crashed.Join();
+            mapping.LoadUSBMappingFile();
+            System.Threading.Thread holder;
+            Assert.True(TestEnvironment.Hold("4D6A5970-E33A-41AF-8748-485F78C72B27", 0, out holder));
 
             string keyPath = USBMappingUtility.GetKeyPath(path.vid, path.pid, path.pnpDeviceID);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Enum\USB\" + keyPath, "Service", "USBSTOR");

@@ -6,6 +6,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration;
 using Evritra.QualityStats;
@@ -111,6 +112,30 @@ namespace DMCore.Tests
         {
             var serializer = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
             return (T)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+        }
+
+        /// <summary>
+        /// Takes the named mutex on another thread and keeps it for the given time; false when it
+        /// could not be taken within a second.
+        /// </summary>
+        public static bool Hold(string mutexName, int milliseconds, out Thread holder)
+        {
+            bool taken = false;
+            var ready = new ManualResetEventSlim();
+            holder = new Thread(() =>
+            {
+                var mutex = new Mutex(false, mutexName);
+                taken = mutex.WaitOne(1000);
+                ready.Set();
+                if (taken)
+                {
+                    Thread.Sleep(milliseconds);
+                    mutex.ReleaseMutex();
+                }
+            });
+            holder.Start();
+            ready.Wait();
+            return taken;
         }
 
         public static string QualityStatsFile

@@ -81,9 +81,9 @@ namespace BelreNia.DMCore.SystemInformation
             }
             if ((String.IsNullOrWhiteSpace(processName) == false) && (_appsAndTags != null) && (_appsAndTags.InstalledApps != null))
             {
-                // Adding ".exe" lets "name" and "name.exe" find the same key. This suffix test is
-                // case-sensitive, while the key match below ignores case.
-                if (processName.EndsWith(".exe") == false)
+                // Adding ".exe" lets "name" and "name.exe" find the same key. Like the key match
+                // below, this suffix test ignores case.
+                if (processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) == false)
                 {
                     processName = processName + ".exe";
                 }
@@ -96,8 +96,9 @@ namespace BelreNia.DMCore.SystemInformation
             StreamReader reader = null;
             if (_appsAndTags == null)
             {
-                // The empty collection is assigned before the file is read. A missing or
-                // unreadable file therefore leaves an empty catalog, and later calls do not retry.
+                // The empty collection is assigned before the file is read. A missing file
+                // therefore leaves an empty catalog; an unreadable one leaves none, so later calls
+                // retry.
                 _appsAndTags = new AppAndTagCollection();
                 try
                 {
@@ -116,6 +117,7 @@ namespace BelreNia.DMCore.SystemInformation
                 }
                 catch
                 {
+                    _appsAndTags = null;
                 }
                 finally
                 {

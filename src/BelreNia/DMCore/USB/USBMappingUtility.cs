@@ -129,9 +129,9 @@ namespace BelreNia.DMCore.USB
                 lockTaken = true;
                 
                     string keyName = GetKeyName(vid, pid, device.DeviceID);
-                    // Each save empties the cache, so the rows on file are read before matching.
-                    if (cacheUsbDeviceInfo == null || cacheUsbDeviceInfo.Count == 0)
-                        LoadUSBMappingFile();
+                    // The rows on file, with any other process's, are read before matching, so the
+                    // rewrite below keeps them.
+                    LoadUSBMappingFile();
                     if (cacheUsbDeviceInfo != null && cacheUsbDeviceInfo.Count > 0)
                     {
                         // Rows are stored under the composite key from GetKeyName, not the raw
@@ -158,6 +158,8 @@ namespace BelreNia.DMCore.USB
             }
             catch (Exception ex)
             {
+                // A wait that reports an abandoned mutex has still acquired it.
+                lockTaken |= ex is AbandonedMutexException;
                 Logger.Log(Logger.LogSeverity.Error, "Exception occurred in " + methodName + ", error: " + ex.Message);
             }
             finally
@@ -246,6 +248,8 @@ namespace BelreNia.DMCore.USB
             }
             catch (Exception ex)
             {
+                // A wait that reports an abandoned mutex has still acquired it.
+                lockTaken |= ex is AbandonedMutexException;
                 Logger.Log(Logger.LogSeverity.Error, "Exception occurred in " + methodName + ", error: " + ex.Message);
             }
             finally

@@ -196,13 +196,14 @@ namespace BelreNia.DMCore.Utilities
 		public bool Set(string root, string name, string value, RegistryValueKind bType = RegistryValueKind.String)
 		{
 			var reg = GetKey(true);
+			RegistryKey key = null;
 			try
 			{
 				if (reg == null)
 					return false;
 				// Opens the subkey writable. If it is missing, CreateSubKey creates it along with
 				// any missing parent keys.
-				var key = reg.OpenSubKey(root, true);
+				key = reg.OpenSubKey(root, true);
 				if (key == null)
 				{
 					key = reg.CreateSubKey(root);
@@ -210,8 +211,6 @@ namespace BelreNia.DMCore.Utilities
 						return false;
 				}
 				key.SetValue(name, value, bType);
-				if (key != null)
-					key.Close();
 				return true;
 			}
 			catch
@@ -219,6 +218,8 @@ namespace BelreNia.DMCore.Utilities
 			}
 			finally
 			{
+				if (key != null)
+					key.Close();
 				if (reg != null)
 					reg.Close();
 			}
@@ -232,11 +233,12 @@ namespace BelreNia.DMCore.Utilities
 		public bool Set(string root, string[] names, string[] values, RegistryValueKind bType = RegistryValueKind.String)
 		{
 			var reg = GetKey(true);
+			RegistryKey key = null;
 			try
 			{
 				if (reg == null)
 					return false;
-				var key = reg.OpenSubKey(root, true);
+				key = reg.OpenSubKey(root, true);
 				if (key == null)
 				{
 					key = reg.CreateSubKey(root);
@@ -247,17 +249,14 @@ namespace BelreNia.DMCore.Utilities
 				{
 					if (values[i] != null)
 					{
-						// Written without a kind, so string data is stored as a plain string
-						// value.
-						key.SetValue(names[i], values[i]);
+						// Written with the given kind, a plain string value by default.
+						key.SetValue(names[i], values[i], bType);
 					}
 					else
 					{
 						key.SetValue(names[i], "");
 					}
 				}
-				if (key != null)
-					key.Close();
 				return true;
 			}
 			catch
@@ -265,6 +264,8 @@ namespace BelreNia.DMCore.Utilities
 			}
 			finally
 			{
+				if (key != null)
+					key.Close();
 				if (reg != null)
 					reg.Close();
 			}
@@ -281,9 +282,9 @@ namespace BelreNia.DMCore.Utilities
 		/// <returns>成功</returns>
 		public virtual bool Copy(string strSource, string strTarget, RegistryBase regTarget, string[] names = null)
 		{
-			// Copies only the string values of one key. Subkeys and non-string values are skipped,
-			// and names lists values to leave out (null copies all). Each value opens the target
-			// separately through Set.
+			// Copies only the string values of one key, unexpanded and with their kind. Subkeys and
+			// non-string values are skipped, and names lists values to leave out (null copies all).
+			// Each value opens the target separately through Set, and a failed write fails the copy.
 			var reg = GetKey();
 			try
 			{
@@ -297,7 +298,7 @@ namespace BelreNia.DMCore.Utilities
 				var it = strs.GetEnumerator();
 				while (it.MoveNext())
 				{
-					var sValue = reg.GetValue(it.Current.ToString()) as string;
+					var sValue = reg.GetValue(it.Current.ToString(), null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
 					if (sValue != null)
 					{
 						if (names != null)
@@ -316,7 +317,8 @@ namespace BelreNia.DMCore.Utilities
 								continue;
 							}
 						}
-						regTarget.Set(strTarget, it.Current.ToString(), sValue);
+						if (!regTarget.Set(strTarget, it.Current.ToString(), sValue, reg.GetValueKind(it.Current.ToString())))
+							return false;
 					}
 				}
 				return true;

@@ -47,6 +47,8 @@ namespace BelreNia.DMCore.Win32Events
             // only the latest one can be unregistered.
             _notificationHandleDevice =
                 NativeMethods.RegisterDeviceNotification(windowHandle, buffer, NativeMethods.DeviceNotifyAllInterfaceClasses);
+            // The call copies the filter, so the buffer is freed once it returns.
+            Marshal.FreeHGlobal(buffer);
         }
 
 

@@ -60,6 +60,8 @@ namespace BelreNia.DMCore.Win32Events
             if (disposing == false)
                 return;
             _eventForm?.Dispose();
+            // Ends the message loop that Application.Run pumps on the pool thread.
+            _ctx?.ExitThread();
             _ctx?.Dispose();
         }
 
