@@ -44,6 +44,9 @@ namespace DMCore.Tests
                 server.Start();
                 string url = server.BaseUrl + ConfigFileDownloader.XmlFileName;
                 DateTime lastModified = DateTime.MinValue;
+                // A trusted file that cannot be stored keeps the date, so the next request downloads it.
+                Assert.Equal(DownloadConfigFileResult.Failed, downloader.DownloadFile(url, Path.Combine(servedFile, "folder"), ConfigFileDownloader.XmlFileName, ref lastModified));
+                Assert.Equal(DateTime.MinValue, lastModified);
                 Assert.Equal(DownloadConfigFileResult.Success, downloader.DownloadFile(url, target, ConfigFileDownloader.XmlFileName, ref lastModified));
                 Assert.Equal(new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc), lastModified.ToUniversalTime());
                 Assert.Equal(File.ReadAllText(servedFile), File.ReadAllText(storedFile));
@@ -60,6 +63,7 @@ namespace DMCore.Tests
                 Assert.Equal(DownloadConfigFileResult.Untrusted, downloader.DownloadFile(url, target, ConfigFileDownloader.XmlFileName, ref lastModified));
                 Assert.Equal(previous, lastModified);
                 Assert.Contains(">2<", File.ReadAllText(storedFile));
+                Assert.Equal(DownloadConfigFileResult.Failed, downloader.DownloadFile(server.BaseUrl + "missing.xml", target, ConfigFileDownloader.XmlFileName, ref lastModified, true));
             }
 
             DateTime none = DateTime.MinValue;

@@ -17,6 +17,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.ActiveDirectory
             public static readonly string MetricCollectionLocation = "Software\\Policies\\Evritra\\DeviceImprovementPlugin";
         }
 
+        [ThreadStatic]
         private static ActiveDirectoryResults _result;
 
         /// <summary>
@@ -28,7 +29,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.ActiveDirectory
         {
             try
             {
-                // Each call replaces this shared field with a fresh result.
+                // Each call replaces this per-thread field with a fresh result.
                 _result = new ActiveDirectoryResults();
                 object valueMachine = GetSettingForLocalMachine(settingName);
                 // HKLM is checked first and wins. HKCU is read only when the machine value is

@@ -80,7 +80,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
 
         /// <summary>
         /// lastModifiedDate is sent as the previous modification date so the server can answer
-        /// NotModified. It is moved forward only when a trusted file arrives.
+        /// NotModified. It is moved forward only when a trusted file arrives and is stored.
         /// </summary>
         public DownloadConfigFileResult DownloadFile(string subscriptionFileUrl, string subscriptionFolder, string xmlFileName, ref DateTime lastModifiedDate, bool notFoundOK = false)
         {
@@ -104,8 +104,11 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                         if (IsFileTrusted(subscriptionFile))
                         {
                             Logger.Log(Logger.LogSeverity.Info, "XML File trusted");
-                            lastModifiedDate = downloadInfo.DateLastModified.Value;
                             retVal = WriteNewSubscriptionFile(subscriptionFile, subscriptionFolder, xmlFileName);
+                            if (retVal == DownloadConfigFileResult.Success)
+                            {
+                                lastModifiedDate = downloadInfo.DateLastModified.Value;
+                            }
                             // Older copies are removed after the new file is written, not before.
                             DeleteOldFiles(subscriptionFolder);
                         }
@@ -123,11 +126,12 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                     else
                     {
                         string reason = "null";
-                        // With no status at all, the result is ServerCannotBeFound with error 20,
-                        // and the log shows "null".
+                        // Another status fails the download. With no status at all, the result is
+                        // ServerCannotBeFound with error 20, and the log shows "null".
                         if (downloadInfo.HttpStatus != null)
                         {
                             reason = downloadInfo.HttpStatus.ToString();
+                            retVal = DownloadConfigFileResult.Failed;
                         }
                         else
                         {

@@ -110,8 +110,8 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                     // Starting at Abort means a failed load or a failed trust check counts as
                     // untrusted.
                     status = TrustStatus.Abort;
-                    // Any exception from loading or validating is swallowed here. Status stays
-                    // Abort and an empty config is used.
+                    // Any exception from loading or validating is logged here. Status stays Abort
+                    // and an empty config is used.
                     try
                     {
                         XMLFileValidator validator = new XMLFileValidator();
@@ -120,8 +120,9 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
 
                         status = validator.GetTrustStatus(doc);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Logger.Log(Logger.LogSeverity.Error, "Exception occured while loading config file: " + _configFile + ex.Message);
                     }
 
                     // Only a Trusted document is deserialized. Otherwise every list is null and

@@ -187,7 +187,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
             {
                 if (!string.IsNullOrEmpty(eventID) && EtlItemList != null)
                 {
-                    var etlItem = System.Linq.Enumerable.FirstOrDefault(EtlItemList, s => s.EtlId.Equals(eventID, StringComparison.OrdinalIgnoreCase));
+                    var etlItem = System.Linq.Enumerable.FirstOrDefault(EtlItemList, s => string.Equals(s.EtlId, eventID, StringComparison.OrdinalIgnoreCase));
                     if (etlItem != null)
                     {
                         if (!Boolean.TryParse(etlItem.Value, out retVal))
@@ -213,7 +213,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
             {
                 if (!string.IsNullOrEmpty(name) && EtlParamList != null)
                 {
-                    var etlParam = System.Linq.Enumerable.FirstOrDefault(EtlParamList, s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                    var etlParam = System.Linq.Enumerable.FirstOrDefault(EtlParamList, s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
                     if (etlParam != null)
                     {
                         if (!Boolean.TryParse(etlParam.Value, out retVal))

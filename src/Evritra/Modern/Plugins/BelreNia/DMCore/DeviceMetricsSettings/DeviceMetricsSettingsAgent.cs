@@ -362,11 +362,12 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsSettings
             catch (Exception e)
             {
                 Logger.Log(Logger.LogSeverity.Error, "Exception occured while deserializing settings file: " + _systemSettingsFile + ", Error: " + e.Message);
-                _errorReportingAgent.LogError(34);
-                // A file that fails to deserialize is deleted, so the next save writes a fresh one
-                // from the defaults.
+                _errorReportingAgent?.LogError(34);
+                // A file that fails to deserialize is closed and deleted, so the next save writes a
+                // fresh one from the defaults.
                 try
                 {
+                    streamReader?.Close();
                     if (File.Exists(_systemSettingsFile))
                     {
                         File.Delete(_systemSettingsFile);
@@ -375,7 +376,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsSettings
                 catch (Exception ex2)
                 {
                     Logger.Log(Logger.LogSeverity.Error, "Exception occured while resetting settings file: " + _systemSettingsFile + ", Error: " + ex2.Message);
-                    _errorReportingAgent.LogError(34);
+                    _errorReportingAgent?.LogError(34);
                 }
             }
             finally
