@@ -268,6 +268,9 @@ namespace Evritra.Servers
         [DataMember(Name = "e_cat")]
         public string Category { get; set; }
 
+        [DataMember(Name = "e_time")]
+        public string Time { get; set; }
+
         [DataMember(Name = "e_data")]
         public Dictionary<string, string> Data { get; set; }
     }

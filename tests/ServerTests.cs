@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using BelreNia.DMCore.RealTimeEventModule;
 using BelreNia.DMCore.Utilities;
@@ -114,6 +116,62 @@ namespace DMCore.Tests
             }
             finally
             {
+                server.Stop();
+                RegistryEx.HKLM.X64.DeleteSubKeyTree(@"SOFTWARE\Evritra", "BelreNia");
+            }
+        }
+
+        [Fact]
+        public void EngineKeepsItsOwnLocksAndTheEventsAKilledFlushDidNotSend()
+        {
+            int port = FreePort();
+            const string belreNiaKey = @"SOFTWARE\Evritra\BelreNia";
+            RegistryEx.HKLM.X64.Set(belreNiaKey, "TestUrl", "http://127.0.0.1:" + port + "/upe/data/producer/realtime/realtime/report");
+            RegistryEx.HKLM.X64.Set(belreNiaKey, "RegisterDeviceUrlTest", "http://127.0.0.1:" + port + "/upe/auth/registerDevice");
+            CredentialMethods.PutCredential("");
+            var engine = new RealTimeEventEngine("EngineTests", "1.0", "id");
+            // An engine of another app must not take over this one's locks.
+            new RealTimeEventEngine("OtherApp", "1.0", "id");
+            string cacheFile = Path.Combine(TestEnvironment.PluginData, "RealTimeStatsData", "repo2_unsent.txt");
+            string cacheLock = "D51CCBA3-3047-4EC3-BE3C-BFAFB740E342-EngineTests";
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            var server = new MetricsServer(port, TestEnvironment.Root, RealTimeEventEngine.Sha512_Salt);
+            try
+            {
+                server.Start();
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                Assert.Equal(ReportEventStatus.SuccessfullySent, engine.ReportEventWaited("first", null));
+                Thread.CurrentThread.CurrentCulture = culture;
+                Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T", server.Events.Single().Time);
+
+                server.Stop();
+                for (int i = 0; i < 11; i++)
+                {
+                    Assert.Equal(ReportEventStatus.Cached, engine.ReportEventWaited("cached" + i, null));
+                }
+                server.Start();
+                Thread holder;
+                Assert.True(TestEnvironment.Hold("8B5EE2B9-2F53-4D33-A963-3C79290B1E20-EngineTests", 300, out holder));
+                Assert.False(engine.FlushCache());
+                holder.Join();
+
+                // The flush waits for the cache lock, sends one event, and is killed in its pause.
+                engine.Cancel();
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.True(TestEnvironment.Hold(cacheLock, 300, out holder));
+                Assert.False(engine.FlushCache());
+                Assert.True(watch.ElapsedMilliseconds >= 250);
+                Assert.Equal(2, server.Events.Count);
+                Assert.Equal(10, File.ReadAllLines(cacheFile).Length);
+                Assert.True(TestEnvironment.Hold(cacheLock, 0, out holder));
+
+                Assert.True(engine.FlushCache());
+                Assert.Equal(12, server.Events.Count);
+                Assert.False(File.Exists(cacheFile));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
                 server.Stop();
                 RegistryEx.HKLM.X64.DeleteSubKeyTree(@"SOFTWARE\Evritra", "BelreNia");
             }

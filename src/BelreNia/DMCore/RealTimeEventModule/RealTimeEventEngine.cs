@@ -4,6 +4,7 @@ using BelreNia.DMCore.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -41,7 +42,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
         private string _currentTimeZoneOffset = "00:00:00";
         private readonly IEventCacheProvider mCloudOfflineCacheManager;
         private RealTimeEventLogger mCloudTransmitter;
-        private static Mutex mTransmitCacheLock;
+        private readonly Mutex mTransmitCacheLock;
         private const string TransmitCacheGuid = "8B5EE2B9-2F53-4D33-A963-3C79290B1E20";
         private string DefaultCloudUrl = @"https://api.metrics.example/upe/data/producer/realtime/realtime/report";
         private AutoResetEvent threadKilledEvent = new AutoResetEvent(false);
@@ -102,11 +103,14 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public void Cancel()
         {
             Logger.Log(Logger.LogSeverity.Debug, "Entering: {0}, {1} Threads need killing", new object[] { "Cancel", _threadPool.Count });
-            if (_threadPool.Any())
+            lock (_threadPool)
             {
-                foreach (var worker in _threadPool)
+                if (_threadPool.Any())
                 {
-                    worker.CancelAsync();
+                    foreach (var worker in _threadPool)
+                    {
+                        worker.CancelAsync();
+                    }
                 }
             }
             threadKilledEvent?.Set();
@@ -215,7 +219,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 backgroundWorker.WorkerSupportsCancellation = true;
                 backgroundWorker.DoWork += new DoWorkEventHandler(backgroundTransmitter_DoWork);
                 backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker_RunWorkerCompleted);
-                _threadPool.Add(backgroundWorker);
+                lock (_threadPool)
+                {
+                    _threadPool.Add(backgroundWorker);
+                }
                 backgroundWorker.RunWorkerAsync(param);
             }
             catch (Exception exx)
@@ -263,6 +270,11 @@ namespace BelreNia.DMCore.RealTimeEventModule
             {
                 Logger.Log(Logger.LogSeverity.Debug, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
             }
+            finally
+            {
+                // The pool thread goes back to normal priority for the work that reuses it.
+                Thread.CurrentThread.Priority = ThreadPriority.Normal;
+            }
         }
 
         /// <summary>
@@ -281,7 +293,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     {
                         // Runs once per worker after DoWork returns, which keeps _threadPool
                         // limited to workers still in flight.
-                        _threadPool.Remove(worker);
+                        lock (_threadPool)
+                        {
+                            _threadPool.Remove(worker);
+                        }
                     }
                 }
             }
@@ -656,14 +671,14 @@ namespace BelreNia.DMCore.RealTimeEventModule
         }
 
         /// <summary>
-        /// Local time with no offset, 19 characters in the form yyyy-MM-ddTHH:mm:ss. In a custom
-        /// format, ':' takes the current culture's time separator.
+        /// Local time with no offset, 19 characters in the form yyyy-MM-ddTHH:mm:ss, in the
+        /// Gregorian calendar whatever the current culture.
         /// </summary>
         private string GetDateTimeNow()
         {
             DateTime tempDataTime = DateTime.Now;
-            string timeFormat = tempDataTime.ToString("HH:mm:ss"); // 24 hours time
-            string dataTimeNow = tempDataTime.ToString("yyyy-MM-dd") + "T" + timeFormat;
+            string timeFormat = tempDataTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture); // 24 hours time
+            string dataTimeNow = tempDataTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T" + timeFormat;
             return dataTimeNow;
         }
 
@@ -684,7 +699,8 @@ namespace BelreNia.DMCore.RealTimeEventModule
         {
             // Sends cached events under the named mutex. WaitOne(0) does not wait, so when another
             // thread or process holds the lock, this returns false without sending. It also
-            // returns false when a send fails, a record throws or the worker is cancelled.
+            // returns false when a send fails, a record throws, or the worker is cancelled or
+            // killed before every event was sent.
             bool returnValue = false;
             Logger.Log(Logger.LogSeverity.Debug, "Entering: {0}", new object[] { "TransmitCache" });
 
@@ -735,13 +751,18 @@ namespace BelreNia.DMCore.RealTimeEventModule
                                 int value = i % 10;
                                 // Pauses 100 ms at every tenth index; with 25 cached events, that
                                 // is at i = 20, 10 and 0. A kill event during the pause ends the
-                                // loop.
+                                // loop, and the events not yet sent are written back.
                                 if (value == 0)
                                 {
                                     Logger.Log(Logger.LogSeverity.Debug, "Pausing");
                                     if (Pause(100))
                                     {
                                         Logger.Log(Logger.LogSeverity.Debug, "Exiting because got thread kill event");
+                                        if (cachedEvents.Any())
+                                        {
+                                            success = false;
+                                            DumpEventsToCache(cachedEvents, offlineCache);
+                                        }
                                         break;
                                     }
                                 }

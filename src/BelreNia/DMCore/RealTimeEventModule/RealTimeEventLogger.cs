@@ -145,9 +145,9 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     returnVal = PostRequest(_targetUrl, strPostData);
                 }
 
-                // With bRetransmitt, returns true whenever no exception escaped, even if nothing
-                // was posted or the post failed.
-                if (bRetransmitt) return true;
+                // With bRetransmitt, a payload that cannot be posted at all returns true, so it
+                // leaves the cache instead of blocking it. A failed post returns false.
+                if (bRetransmitt && String.IsNullOrEmpty(strPostData)) return true;
             }
             catch (Exception e)
             {

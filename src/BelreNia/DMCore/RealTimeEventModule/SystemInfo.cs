@@ -272,7 +272,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             {
                 try
                 {
-                    ManagementObjectCollection objCol = searcher.Get();
+                    using ManagementObjectCollection objCol = searcher.Get();
                     if (objCol != null)
                     {
                         foreach (ManagementObject data in objCol)

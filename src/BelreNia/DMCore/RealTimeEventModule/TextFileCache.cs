@@ -31,11 +31,11 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public long MaxCacheSize { get; set; }
 
         /// <summary>
-        /// Static, so each new instance replaces the handles used by every instance.
+        /// Each instance holds its own handles to the named mutexes of its appName.
         /// </summary>
-        private static Mutex CacheLock;
-        private static Mutex IndexLock;
-        private static Mutex UpdateCacheLock;
+        private readonly Mutex CacheLock;
+        private readonly Mutex IndexLock;
+        private readonly Mutex UpdateCacheLock;
         private const string CacheLockGuid = "D51CCBA3-3047-4EC3-BE3C-BFAFB740E342";
         private const string IndexLockGuid = "2171F6A4-E4A0-4B5B-9DCD-E81600E70CFD";
         private const string UpdateCacheLockGuid = "30EDE8C2-AF3B-4D85-9911-41396970574C";
@@ -95,14 +95,16 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// 
         public void UpdateIndexFile(int index)
         {
+            bool indexLocked = false;
             try
             {
-                IndexLock.WaitOne();
+                indexLocked = IndexLock.WaitOne();
                 using (StreamWriter sw = File.CreateText(_indexFile))
                 {
                     sw.WriteLine(index);
                 }
                 IndexLock.ReleaseMutex();
+                indexLocked = false;
             }
             catch (Exception ex)
             {
@@ -110,7 +112,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (IndexLock.WaitOne(0))
+                if (indexLocked)
                 {
                     IndexLock.ReleaseMutex();
                 }
@@ -124,9 +126,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// </summary>
         private void UpdateCacheFile()
         {
+            bool updateLocked = false;
             try
             {
-                UpdateCacheLock.WaitOne();
+                updateLocked = UpdateCacheLock.WaitOne();
                 if (File.Exists(_indexFile))
                 {
                     List<string> events = ReadEventsFromCache();
@@ -134,6 +137,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     AddEventsToCache(events);
                 }
                 UpdateCacheLock.ReleaseMutex();
+                updateLocked = false;
             }
             catch (Exception ex)
             {
@@ -141,7 +145,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (UpdateCacheLock.WaitOne(0))
+                if (updateLocked)
                 {
                     UpdateCacheLock.ReleaseMutex();
                 }
@@ -155,13 +159,14 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public bool AddEventToCache(string eventData)
         {
             bool success = false;
+            bool cacheLocked = false;
             try
             {
                 if (eventData != null)
                 {
                     // Mutex ownership is per thread and reentrant, so the nested CacheLock waits
                     // in UpdateCacheFile and ReadEventsFromCache do not block this thread.
-                    CacheLock.WaitOne();
+                    cacheLocked = CacheLock.WaitOne();
                     // Mark current events as processed.
                     UpdateCacheFile();
 
@@ -180,6 +185,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                         Logger.Log(Logger.LogSeverity.Info, "Cache is full");
                     }
                     CacheLock.ReleaseMutex();
+                    cacheLocked = false;
                 }
                 else
                 {
@@ -192,7 +198,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (cacheLocked)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -207,11 +213,12 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public bool AddEventsToCache(List<string> eventList)
         {
             bool success = false;
+            bool cacheLocked = false;
             try
             {
                 if (eventList != null && eventList.Any())
                 {
-                    CacheLock.WaitOne();
+                    cacheLocked = CacheLock.WaitOne();
 
                     // Make sure there's still room in the cache
                     if (CacheHasRoom())
@@ -238,6 +245,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                         Logger.Log(Logger.LogSeverity.Info, "Cache is full");
                     }
                     CacheLock.ReleaseMutex();
+                    cacheLocked = false;
                 }
                 else
                 {
@@ -250,7 +258,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (cacheLocked)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -268,6 +276,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             List<string> events = new List<string>();
             bool hasIndex = false;
             int noOfLines = 0;
+            bool indexLocked = false, cacheLocked = false;
             try
             {
                 if (File.Exists(_cacheFile))
@@ -276,7 +285,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     // returned.
                     if (!CacheTooBig())
                     {
-                        IndexLock.WaitOne();
+                        indexLocked = IndexLock.WaitOne();
                         if (File.Exists(_indexFile))
                         {
                             hasIndex = true;
@@ -286,9 +295,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                             }
                         }
                         IndexLock.ReleaseMutex();
+                        indexLocked = false;
 
                         // Collect the full list of cached events
-                        CacheLock.WaitOne();
+                        cacheLocked = CacheLock.WaitOne();
                         // using-block disposes this StreamReader and closes the file
                         using (StreamReader sr = new StreamReader(_cacheFile))
                         {
@@ -312,6 +322,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                             }
                         }
                         CacheLock.ReleaseMutex();
+                        cacheLocked = false;
                     }
                     else
                     {
@@ -331,11 +342,11 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (IndexLock.WaitOne(0))
+                if (indexLocked)
                 {
                     IndexLock.ReleaseMutex();
                 }
-                if (CacheLock.WaitOne(0))
+                if (cacheLocked)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -349,9 +360,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
         public void ClearCache()
         {
             // Deletes the cached file to clear our cache of events.
+            bool cacheLocked = false;
             try
             {
-                CacheLock.WaitOne();
+                cacheLocked = CacheLock.WaitOne();
                 if (File.Exists(_cacheFile))
                 {
                     File.Delete(_cacheFile);
@@ -368,7 +380,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (cacheLocked)
                 {
                     CacheLock.ReleaseMutex();
                 }

@@ -19,11 +19,12 @@ namespace BelreNia.DMCore.LUDP.ChinaSDK
          * *********************************************************************/
         public static int Initialize2(IntPtr hWnd, LUDP_CONFIG config)
         {
-            // The buffer is freed right after the call, so the configuration is valid only while
-            // initialize2 runs.
+            // The buffer and its strings are freed right after the call, so the configuration is
+            // valid only while initialize2 runs.
             var configPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(LUDP_CONFIG)));
             Marshal.StructureToPtr(config, configPointer, false);
             var result = PInvokeHelper.initialize.Invoke(hWnd, configPointer);
+            Marshal.DestroyStructure(configPointer, typeof(LUDP_CONFIG));
             Marshal.FreeHGlobal(configPointer);
             return result;
         }
@@ -67,8 +68,14 @@ namespace BelreNia.DMCore.LUDP.ChinaSDK
             //Call LUDP interface
             var result = PInvokeHelper.TrackEvent.Invoke(sCategory, sAction, sLabel, iValue, numOfParams, pointerToPairs);
 
-            // The pair array is freed after the call, so it is valid only while trackEvent2 runs.
+            // The pair array and its strings are freed after the call, so they are valid only while
+            // trackEvent2 runs.
             Marshal.FreeHGlobal(pointerToPairs);
+            for (var i = 0; i < numOfParams; i++)
+            {
+                Marshal.FreeBSTR(pairs[i].Key);
+                Marshal.FreeBSTR(pairs[i].Value);
+            }
             return result;
         }
 
