@@ -73,14 +73,24 @@ namespace DMCore.Tests
             Assert.Equal(DownloadConfigFileResult.Failed, downloader.DownloadFile("not a url", target, ConfigFileDownloader.XmlFileName, ref none));
         }
 
-        [Fact]
-        public void RealTimeEventsRegisterReportCacheAndResend()
+        /// <summary>
+        /// Points the real-time engine's report and registration URLs at a free port, with no
+        /// credential stored.
+        /// </summary>
+        private static int UseRealTimeServer()
         {
             int port = FreePort();
             const string belreNiaKey = @"SOFTWARE\Evritra\BelreNia";
             RegistryEx.HKLM.X64.Set(belreNiaKey, "TestUrl", "http://127.0.0.1:" + port + "/upe/data/producer/realtime/realtime/report");
             RegistryEx.HKLM.X64.Set(belreNiaKey, "RegisterDeviceUrlTest", "http://127.0.0.1:" + port + "/upe/auth/registerDevice");
             CredentialMethods.PutCredential("");
+            return port;
+        }
+
+        [Fact]
+        public void RealTimeEventsRegisterReportCacheAndResend()
+        {
+            int port = UseRealTimeServer();
             var manager = RealTimeEventEngineManager.GetInstance();
             string cacheFile = Path.Combine(TestEnvironment.PluginData, "RealTimeStatsData", "repo2_unsent.txt");
             var server = new MetricsServer(port, TestEnvironment.Root, RealTimeEventEngine.Sha512_Salt);
@@ -124,11 +134,7 @@ namespace DMCore.Tests
         [Fact]
         public void EngineKeepsItsOwnLocksAndTheEventsAKilledFlushDidNotSend()
         {
-            int port = FreePort();
-            const string belreNiaKey = @"SOFTWARE\Evritra\BelreNia";
-            RegistryEx.HKLM.X64.Set(belreNiaKey, "TestUrl", "http://127.0.0.1:" + port + "/upe/data/producer/realtime/realtime/report");
-            RegistryEx.HKLM.X64.Set(belreNiaKey, "RegisterDeviceUrlTest", "http://127.0.0.1:" + port + "/upe/auth/registerDevice");
-            CredentialMethods.PutCredential("");
+            int port = UseRealTimeServer();
             var engine = new RealTimeEventEngine("EngineTests", "1.0", "id");
             // An engine of another app must not take over this one's locks.
             new RealTimeEventEngine("OtherApp", "1.0", "id");
@@ -150,6 +156,7 @@ namespace DMCore.Tests
                     Assert.Equal(ReportEventStatus.Cached, engine.ReportEventWaited("cached" + i, null));
                 }
                 server.Start();
+                // Another holder of this app's transmit lock stops the flush.
                 Thread holder;
                 Assert.True(TestEnvironment.Hold("8B5EE2B9-2F53-4D33-A963-3C79290B1E20-EngineTests", 300, out holder));
                 Assert.False(engine.FlushCache());
