@@ -36,15 +36,15 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// The argument must be a non-empty absolute URI once backslashes are turned into forward
         /// slashes; otherwise ArgumentException is thrown.
         /// </summary>
-        public RealTimeEventLogger(String str)
+        public RealTimeEventLogger(String url)
         {
-            if (String.IsNullOrWhiteSpace(str))
+            if (String.IsNullOrWhiteSpace(url))
             {
                 throw new ArgumentException(
                     "Config class not created correctly, empty or null values present");
             }
 
-            var urlString = str;
+            var urlString = url;
             //Occasionally the URL may get changed to a different format due to
             //WCF serialization or something, due to the backslash characters
             //which cannot be safely escaped, hence we must manually
@@ -70,11 +70,11 @@ namespace BelreNia.DMCore.RealTimeEventModule
         {
             bool bDataChanged = false;
             String apiKey = String.Empty;
-            JsonData myObj;
+            JsonData payload;
 
             try
             {
-                myObj = JsonSerializer.Deserialize<JsonData>(jsonData);
+                payload = JsonSerializer.Deserialize<JsonData>(jsonData);
                 bDataChanged = false;
 
                 string credential = CredentialMethods.GetCredential();
@@ -85,10 +85,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 {
                     return string.Empty;
                 }
-                string[] arr = credential.Split(',');
-                if (arr.Length == 2 && arr[0].Length == 36 && arr[1].Length == 128)
+                string[] credentialParts = credential.Split(',');
+                if (credentialParts.Length == 2 && credentialParts[0].Length == 36 && credentialParts[1].Length == 128)
                 {
-                    apiKey = arr[1];
+                    apiKey = credentialParts[1];
                 }
                 if (String.IsNullOrEmpty(apiKey))
                 {
@@ -96,16 +96,16 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 }
 
                 //Update if different from the USER Key
-                if (myObj.identity.APIKey != apiKey)
+                if (payload.identity.APIKey != apiKey)
                 {
-                    myObj.identity.APIKey = apiKey;
+                    payload.identity.APIKey = apiKey;
                     bDataChanged = true;
                 }
 
                 // Temporary - for handling timestamps created with "." instead of ":"
-                if (myObj.events.Count() > 0)
+                if (payload.events.Count() > 0)
                 {
-                    foreach (JsonEventData oEvent in myObj.events)
+                    foreach (JsonEventData oEvent in payload.events)
                     {
                         // Every '.' becomes ':', for example "10.15.30" becomes "10:15:30".
                         if (oEvent.e_time.Contains('.'))
@@ -118,7 +118,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
 
                 if (bDataChanged)
                 {
-                    jsonData = JsonSerializer.Serialize(myObj);
+                    jsonData = JsonSerializer.Serialize(payload);
                 }
 
                 return jsonData;

@@ -1,4 +1,3 @@
-using BelreNia.DMCore.RealTimeEventModule;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -291,7 +290,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                             hasIndex = true;
                             using (StreamReader sr = new StreamReader(_indexFile))
                             {
-                                Int32.TryParse(ValidateInput(sr), out noOfLines);
+                                Int32.TryParse(ReadNextLine(sr), out noOfLines);
                             }
                         }
                         IndexLock.ReleaseMutex();
@@ -308,7 +307,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                             CacheHasData = true;
                             // With no index, reading stops at end of file. With an index, it stops
                             // at noOfLines or end of file, whichever comes first.
-                            while ((!hasIndex && (eventData = ValidateInput(sr)) != null) || (hasIndex && index < noOfLines && (eventData = ValidateInput(sr)) != null))
+                            while ((!hasIndex && (eventData = ReadNextLine(sr)) != null) || (hasIndex && index < noOfLines && (eventData = ReadNextLine(sr)) != null))
                             {
                                 try
                                 {
@@ -390,7 +389,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// <summary>
         /// This method reads the next line from the given reader.
         /// </summary>
-        private string ValidateInput(StreamReader sr)
+        private string ReadNextLine(StreamReader sr)
         {
             // ReadLine returns null at end of stream, which ends the read loop. "" is returned
             // only for a null reader.
@@ -409,7 +408,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// <returns></returns>
         private bool CacheHasRoom()
         {
-            bool b = true;
+            bool hasRoom = true;
             if (File.Exists(_cacheFile))
             {
                 var fi = new FileInfo(_cacheFile);
@@ -417,25 +416,25 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 // writes.
                 if (fi.Length > this.MaxCacheSize)
                 {
-                    b = false;
+                    hasRoom = false;
                 }
             }
 
-            return b;
+            return hasRoom;
         }
         private bool CacheTooBig()
         {
-            bool b = false;
+            bool tooBig = false;
             if (File.Exists(_cacheFile))
             {
                 var fi = new FileInfo(_cacheFile);
                 if (fi.Length > (this.MaxCacheSize + Overgrowth))
                 {
-                    b = true;
+                    tooBig = true;
                 }
             }
 
-            return b;
+            return tooBig;
         }
     }
 }

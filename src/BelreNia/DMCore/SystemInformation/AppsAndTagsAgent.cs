@@ -107,12 +107,12 @@ namespace BelreNia.DMCore.SystemInformation
                     if (File.Exists(_appsAndTagsFile))
                     {
                         // Load the Apps and Tags file
-                        XmlSerializer x = new XmlSerializer(typeof(AppAndTagCollection));
+                        XmlSerializer serializer = new XmlSerializer(typeof(AppAndTagCollection));
                         reader = new StreamReader(_appsAndTagsFile);
                         // DTDs are ignored and no resolver is set, so the catalog cannot pull in
                         // external entities.
                         XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                        _appsAndTags = (AppAndTagCollection)x.Deserialize(XmlReader.Create(reader, settings));
+                        _appsAndTags = (AppAndTagCollection)serializer.Deserialize(XmlReader.Create(reader, settings));
                     }
                 }
                 catch

@@ -257,23 +257,23 @@ namespace BelreNia.DMCore.SystemInformation
                     {
                         if (mo != null)
                         {
-                            DiskInfo p3Info = new DiskInfo();
+                            DiskInfo disk = new DiskInfo();
 
-                            p3Info.FirmwareRevision = StringOf(mo[DiskDrive.FirmwareRevision], "");
-                            p3Info.InterfaceType = StringOf(mo[DiskDrive.InterfaceType], "");
-                            p3Info.MediaType = StringOf(mo[DiskDrive.MediaType], "");
-                            p3Info.Model = StringOf(mo[DiskDrive.Model], "");
-                            p3Info.Name = StringOf(mo[DiskDrive.Name], "");
-                            p3Info.Partitions = StringOf(mo[DiskDrive.Partitions], "");
-                            p3Info.PNPDeviceID = StringOf(mo[DiskDrive.PNPDeviceID], "");
-                            p3Info.Size = StringOf(mo[DiskDrive.Size], "");
-                            p3Info.Status = StringOf(mo[DiskDrive.Status], "");
-                            p3Info.DeviceID = StringOf(mo[DiskDrive.DeviceID], "");
+                            disk.FirmwareRevision = StringOf(mo[DiskDrive.FirmwareRevision], "");
+                            disk.InterfaceType = StringOf(mo[DiskDrive.InterfaceType], "");
+                            disk.MediaType = StringOf(mo[DiskDrive.MediaType], "");
+                            disk.Model = StringOf(mo[DiskDrive.Model], "");
+                            disk.Name = StringOf(mo[DiskDrive.Name], "");
+                            disk.Partitions = StringOf(mo[DiskDrive.Partitions], "");
+                            disk.PNPDeviceID = StringOf(mo[DiskDrive.PNPDeviceID], "");
+                            disk.Size = StringOf(mo[DiskDrive.Size], "");
+                            disk.Status = StringOf(mo[DiskDrive.Status], "");
+                            disk.DeviceID = StringOf(mo[DiskDrive.DeviceID], "");
 
                             // Must run before the low-space check because it fills FreeSpace. It
                             // also shortens DeviceID.
-                            GetExtendedDiskInformation(ref p3Info, diskDriveToPartition, logicalDiskToPartition, localDrives, physicalDiskDrives);
-                            diskInfo.Add(p3Info);
+                            GetExtendedDiskInformation(ref disk, diskDriveToPartition, logicalDiskToPartition, localDrives, physicalDiskDrives);
+                            diskInfo.Add(disk);
 
                             //add a tag if the disk space is low: 10% or less
                             if (!writeLowDiskMessage)
@@ -281,7 +281,7 @@ namespace BelreNia.DMCore.SystemInformation
                                 // Size and FreeSpace are passed as strings, with a 10 percent
                                 // threshold. FreeSpace stays unset when the partition collection
                                 // is null.
-                                writeLowDiskMessage = SmartMessagingAgent.WriteLowDriveMessage(p3Info.Size, p3Info.FreeSpace,
+                                writeLowDiskMessage = SmartMessagingAgent.WriteLowDriveMessage(disk.Size, disk.FreeSpace,
                                 "10");
 
                                 SmartMessagingAgent.WriteStorageTagDate();
@@ -378,16 +378,16 @@ namespace BelreNia.DMCore.SystemInformation
                 if (partitionCollection != null)
                 {
                     long totalFreeSpaceForDisk = 0;
-                    foreach (ManagementObject mo1 in partitionCollection)
+                    foreach (ManagementObject partitionLink in partitionCollection)
                     {
                         try
                         {
                             // Quotes are removed before matching because association references
                             // quote their key values.
-                            if (mo1 != null && StringOf(mo1[DiskDrive.Antecedent], "").Replace("\"","").EndsWith(diskInfo.DeviceID))
+                            if (partitionLink != null && StringOf(partitionLink[DiskDrive.Antecedent], "").Replace("\"","").EndsWith(diskInfo.DeviceID))
                             {
                                 //Parse the Dependent to find the Partition here
-                                string partitionID = StringOf(mo1[DiskDrive.Dependent], "").AfterLast("=").Replace("\"", "");
+                                string partitionID = StringOf(partitionLink[DiskDrive.Dependent], "").AfterLast("=").Replace("\"", "");
 
                                 //Now we need to find the logical disk (i.e. "C:" drive) which maps to the Partition found above
                                 string logicalDisk = FindLogicalDiskFor(partitionID, logicalDiskCollection);
@@ -493,12 +493,12 @@ namespace BelreNia.DMCore.SystemInformation
             {
                 if (logicalDiskCollection != null && !string.IsNullOrEmpty(partitionID))
                 {
-                    foreach (ManagementObject mo2 in logicalDiskCollection)
+                    foreach (ManagementObject logicalDiskLink in logicalDiskCollection)
                     {
-                        if (mo2 != null && StringOf(mo2[DiskDrive.Antecedent], "").Replace("\"", "").EndsWith(partitionID))
+                        if (logicalDiskLink != null && StringOf(logicalDiskLink[DiskDrive.Antecedent], "").Replace("\"", "").EndsWith(partitionID))
                         {
                             // driveLetter should be something like "C:" so we know which drive letter to key from
-                            driveLetter = StringOf(mo2[DiskDrive.Dependent], "").AfterLast("=").Replace("\"", "");
+                            driveLetter = StringOf(logicalDiskLink[DiskDrive.Dependent], "").AfterLast("=").Replace("\"", "");
                             break;
                         }
                     }

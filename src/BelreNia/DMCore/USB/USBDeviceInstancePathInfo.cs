@@ -24,35 +24,35 @@ namespace BelreNia.DMCore.USB
         {
             if (string.IsNullOrWhiteSpace(dvcname))
                 return;
-            string tmp_vid_pid = null;
-            string[] tmpvalue = dvcname.Split(new char[] { '#' });
-            if (tmpvalue != null && tmpvalue.Length > 2)
+            string vidPidSegment = null;
+            string[] segments = dvcname.Split(new char[] { '#' });
+            if (segments != null && segments.Length > 2)
             {
-                tmp_vid_pid = tmpvalue[1];
-                pnpDeviceID = tmpvalue[2];
+                vidPidSegment = segments[1];
+                pnpDeviceID = segments[2];
             }
-            if (!string.IsNullOrEmpty(tmp_vid_pid))
+            if (!string.IsNullOrEmpty(vidPidSegment))
             {
-                string[] value = tmp_vid_pid.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
-                if (value != null && value.Length > 1)
+                string[] parts = vidPidSegment.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts != null && parts.Length > 1)
                 {
-                    vid = GetSubString(value[0]);
-                    pid = GetSubString(value[1]);
+                    vid = ParseHexAfterUnderscore(parts[0]);
+                    pid = ParseHexAfterUnderscore(parts[1]);
                 }
             }
         }
 
-        private int GetSubString(string str)
+        private int ParseHexAfterUnderscore(string str)
         {
-            int temp;
+            int number;
             // Takes the text after the first '_' and parses it as hex, so "VID_1A2B" gives 0x1A2B.
             // Missing or non-hex text gives 0.
-            string s2 = str.Split(new char[] { '_' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).FirstOrDefault();
-            if(!int.TryParse(s2,System.Globalization.NumberStyles.HexNumber,null,out temp))
+            string hexText = str.Split(new char[] { '_' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).FirstOrDefault();
+            if(!int.TryParse(hexText,System.Globalization.NumberStyles.HexNumber,null,out number))
             {
                 return 0;
             }
-            return temp;
+            return number;
             
         }
 

@@ -18,7 +18,7 @@ namespace BelreNia.DMCore.Utilities
 
         public static string GetCredential()
         {
-            string string_value = "";
+            string storedValue = "";
 
             try
             {
@@ -33,7 +33,7 @@ namespace BelreNia.DMCore.Utilities
                                                       typeof(NativeMethods.NativeMethods.CREDENTIAL));
 
                     // Convert the value from a  pointer into a .NET string.
-                    string_value = Marshal.PtrToStringUni(
+                    storedValue = Marshal.PtrToStringUni(
                        credentialValue.credentialBlob,
                        credentialValue.credentialBlobSize / 2);// Divide by 2 because the string is in Unicode
 
@@ -43,7 +43,7 @@ namespace BelreNia.DMCore.Utilities
             {
                 Logger.Log(Logger.LogSeverity.Debug, @"Exception occure in GetCredential " + ex.Message);
             }
-            return string_value;
+            return storedValue;
         }
 
         /// <summary>

@@ -172,15 +172,15 @@ namespace BelreNia.DMCore.WMI
         {
             var taskCompletionSource = new TaskCompletionSource<ErrorCodes>();
             
-            var t = new TimeSpan(0, 0, QueryTimeoutSeconds);
-            var ret = Task.Run(() => {
+            var timeout = new TimeSpan(0, 0, QueryTimeoutSeconds);
+            var completed = Task.Run(() => {
                 if (_searcher != null)
                 {
                     this._collection = _searcher.Get();
                 }
-            }).Wait(t);
+            }).Wait(timeout);
             
-            if(ret)
+            if (completed)
             {
                 taskCompletionSource.SetResult(ErrorCodes.None);
             }

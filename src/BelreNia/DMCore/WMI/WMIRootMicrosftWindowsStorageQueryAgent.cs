@@ -81,14 +81,14 @@ namespace BelreNia.DMCore.WMI
         private Task<ErrorCodes> QueryResultsAsync()
         {
             var taskCompletionSource = new TaskCompletionSource<ErrorCodes>();
-            var t = new TimeSpan(0, 0, QueryTimeoutSeconds);
-            var ret = Task.Run(() => {
+            var timeout = new TimeSpan(0, 0, QueryTimeoutSeconds);
+            var completed = Task.Run(() => {
                 if (_searcher != null)
                 {
                     this._collection = _searcher.Get();
                 }
-            }).Wait(t);
-            if (ret)
+            }).Wait(timeout);
+            if (completed)
             {
                 taskCompletionSource.SetResult(ErrorCodes.None);
             }

@@ -25,11 +25,11 @@ namespace BelreNia.DMCore.Win32Events
             const Logger.LogSeverity INFO = Logger.LogSeverity.INFO;
             const Logger.LogSeverity ERROR = Logger.LogSeverity.ERROR;
 
-            var me = MethodBase.GetCurrentMethod().Name;
-            Logger.Log(INFO, $"Entered: {me}");
+            var methodName = MethodBase.GetCurrentMethod().Name;
+            Logger.Log(INFO, $"Entered: {methodName}");
             if (_ctx != null)
             {
-                Logger.Log(INFO, $"Already initialized. Exited: {me}");
+                Logger.Log(INFO, $"Already initialized. Exited: {methodName}");
                 return;
             }
             // Set before the task starts, so a repeat call returns early even while the loop is
@@ -48,10 +48,10 @@ namespace BelreNia.DMCore.Win32Events
             }
             catch (Exception e)
             {
-                Logger.Log(ERROR, $"Exception caught in {me}, error: {e.Message}");
+                Logger.Log(ERROR, $"Exception caught in {methodName}, error: {e.Message}");
             }
 
-            Logger.Log(INFO, $"Exited: {me}");
+            Logger.Log(INFO, $"Exited: {methodName}");
         }
 
         private void Dispose(bool disposing)

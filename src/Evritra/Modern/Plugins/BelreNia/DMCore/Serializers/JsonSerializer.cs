@@ -44,7 +44,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.Serializers
 
         public static T Deserialize<T>(string rawJson) 
         {
-            var device = default(T);
+            var result = default(T);
 
             // Null, empty or whitespace-only input returns default(T) without parsing.
             if (!string.IsNullOrWhiteSpace(rawJson))
@@ -52,12 +52,12 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.Serializers
                 using (var memStream = new MemoryStream(Encoding.Unicode.GetBytes(rawJson)))
                 {
                     // The same format Serialize writes, so dictionaries are read from plain objects.
-                    var ser = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-                    device = (T)ser.ReadObject(memStream);
+                    var serializer = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                    result = (T)serializer.ReadObject(memStream);
                 }
             }
 
-            return device;
+            return result;
         }
     }
 }
