@@ -72,7 +72,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 Directory.CreateDirectory(_qualityStatsUserDataFolder);
             }
 
-            mCloudOfflineCacheManager = new TextFileCache(appName, _qualityStatsUserDataFolder, LudpTransmitterPrefix, 10000000);
+            mCloudOfflineCacheManager = new TextFileCache(appName, _qualityStatsUserDataFolder, LudpTransmitterPrefix);
             SystemInfo systemInfo = new SystemInfo(true); 
             // _serialNumber is static, so the last engine constructed sets the serial that every
             // instance hashes, including the static RegisterDeviceFromService.
@@ -244,9 +244,9 @@ namespace BelreNia.DMCore.RealTimeEventModule
             {
                 if (e != null)
                 {
-                    // me is null when sender is not a BackgroundWorker, and TransmitCache then
+                    // worker is null when sender is not a BackgroundWorker, and TransmitCache then
                     // skips its cancellation check.
-                    BackgroundWorker me = sender as BackgroundWorker;
+                    BackgroundWorker worker = sender as BackgroundWorker;
 
                     //Set to low priority so other, more important things on the PC work
                     Thread.CurrentThread.Priority = ThreadPriority.Lowest;
@@ -254,7 +254,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     var parms = e.Argument as BackgroundWorkerParameters;
                     if (parms != null)
                     {
-                        DoLogEvent(me, parms);
+                        DoLogEvent(worker, parms);
                     }
                     else
                     {
@@ -676,10 +676,8 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// </summary>
         private string GetDateTimeNow()
         {
-            DateTime tempDataTime = DateTime.Now;
-            string timeFormat = tempDataTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture); // 24 hours time
-            string dataTimeNow = tempDataTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T" + timeFormat;
-            return dataTimeNow;
+            DateTime dateTime = DateTime.Now;
+            return dateTime.ToString(Constants.Formatting.Date, CultureInfo.InvariantCulture) + "T" + dateTime.ToString(Constants.Formatting.Time, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -692,10 +690,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
         /// <summary>
         /// Transmit the cached events
         /// </summary>
-        /// <param name="me">The worker thread transmitting the cache</param>
+        /// <param name="worker">The worker thread transmitting the cache</param>
         /// <param name="offlineCache">The offline cache</param>
         /// <param name="transmitterUsed">The transmitter</param>
-        private bool TransmitCache(BackgroundWorker me, IEventCacheProvider offlineCache, RealTimeEventLogger transmitterUsed)
+        private bool TransmitCache(BackgroundWorker worker, IEventCacheProvider offlineCache, RealTimeEventLogger transmitterUsed)
         {
             // Sends cached events under the named mutex. WaitOne(0) does not wait, so when another
             // thread or process holds the lock, this returns false without sending. It also
@@ -724,7 +722,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
                             {
                                 // On cancellation or a failed send, the events not yet sent are
                                 // written back and the loop stops.
-                                if ((me != null) && (me.CancellationPending))
+                                if ((worker != null) && (worker.CancellationPending))
                                 {
                                     // Taking too long, bailing out
                                     Logger.Log(Logger.LogSeverity.Debug, "Thread aborting");
@@ -748,11 +746,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
                                     break;
                                 }
                                 //only pause on certain indexes
-                                int value = i % 10;
                                 // Pauses 100 ms at every tenth index; with 25 cached events, that
                                 // is at i = 20, 10 and 0. A kill event during the pause ends the
                                 // loop, and the events not yet sent are written back.
-                                if (value == 0)
+                                if (i % 10 == 0)
                                 {
                                     Logger.Log(Logger.LogSeverity.Debug, "Pausing");
                                     if (Pause(100))
@@ -807,14 +804,10 @@ namespace BelreNia.DMCore.RealTimeEventModule
             Logger.Log(Logger.LogSeverity.Debug, "Exiting: {0}", new object[] { "TransmitCache" });
             return returnValue;
         }
-        private bool Pause(int PauseTime)
+        private bool Pause(int pauseTime)
         {
-            // True when threadKilledEvent is set within PauseTime milliseconds, false on timeout.
-            var retVal = false;
-            if (threadKilledEvent.WaitOne(PauseTime))
-                retVal = true;
-
-            return retVal;
+            // True when threadKilledEvent is set within pauseTime milliseconds, false on timeout.
+            return threadKilledEvent.WaitOne(pauseTime);
         }
         /// <summary>
         /// Failed to send the cached event or we need to bail out, re-cache

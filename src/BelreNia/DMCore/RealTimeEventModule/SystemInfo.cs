@@ -12,7 +12,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
 	/// </summary>
 	sealed class SystemInfo
 	{
-        const byte NULL = (byte)0;
+        const byte NULL = 0;
 
         internal string modelNumber { get; private set; }
         internal string serialNumber { get; private set; }

@@ -90,12 +90,7 @@ namespace BelreNia.DMCore.Utilities
 		{
 			// Opens a new base-key handle on each call. Each RegistryBase operation closes what it
 			// opened.
-			var reg = RegistryKey.OpenBaseKey(regHive, regView);
-			if (reg == null)
-			{
-				return null;
-			}
-			return reg;
+			return RegistryKey.OpenBaseKey(regHive, regView);
 		}
 	}
 

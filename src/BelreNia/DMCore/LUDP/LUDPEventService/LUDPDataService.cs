@@ -26,21 +26,21 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
         public Tuple<string, string> CreateDeviceInfo() 
         {
             var deviceInfo = new SystemInfo(true);
-            var jsonNode_deviceInfo = new JsonDeviceInfo();
-            jsonNode_deviceInfo.d_os = GetOSName();
-            jsonNode_deviceInfo.d_osver = GetOSVersion();
-            jsonNode_deviceInfo.d_lang = deviceInfo.locale;
-            jsonNode_deviceInfo.d_geo = deviceInfo.country;
-            jsonNode_deviceInfo.d_brand = deviceInfo.brand;
-            jsonNode_deviceInfo.d_subbrand = deviceInfo.subbrand;
-            jsonNode_deviceInfo.d_fam = deviceInfo.family;
-            jsonNode_deviceInfo.d_mtm = deviceInfo.modelNumber;
+            var jsonDeviceInfo = new JsonDeviceInfo();
+            jsonDeviceInfo.d_os = GetOSName();
+            jsonDeviceInfo.d_osver = GetOSVersion();
+            jsonDeviceInfo.d_lang = deviceInfo.locale;
+            jsonDeviceInfo.d_geo = deviceInfo.country;
+            jsonDeviceInfo.d_brand = deviceInfo.brand;
+            jsonDeviceInfo.d_subbrand = deviceInfo.subbrand;
+            jsonDeviceInfo.d_fam = deviceInfo.family;
+            jsonDeviceInfo.d_mtm = deviceInfo.modelNumber;
             // Only a hash of the serial number is sent as the device id.
-            jsonNode_deviceInfo.d_id = RealTimeEventEngine.HashData(deviceInfo.serialNumber); 
-            jsonNode_deviceInfo.d_time = GetDateTimeNow();
+            jsonDeviceInfo.d_id = RealTimeEventEngine.HashData(deviceInfo.serialNumber); 
+            jsonDeviceInfo.d_time = GetDateTimeNow();
 
             // The pair key is "device_info" and the value is the serialized JsonDeviceInfo.
-            return new Tuple<string, String>(Constants.DeviceInfo, JsonSerializer.Serialize(jsonNode_deviceInfo));
+            return new Tuple<string, String>(Constants.DeviceInfo, JsonSerializer.Serialize(jsonDeviceInfo));
         }
         
         public Tuple<string, string> CreateEventInfo(string eventName, Dictionary<string, string> eventParms, string eventCategory = null, string eventSubCategory = null, Evritra.QualityStats.EventPriority eventPriority =  Evritra.QualityStats.EventPriority.NORMAL)
@@ -68,7 +68,7 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
                this.ParsePriority(eventAllParameters[Constants.priority]);
             }
 
-            var jsonNode_event = new JsonEventData();
+            var jsonEvent = new JsonEventData();
 
             var localEventParms = new Dictionary<string, string>();
             if (eventAllParameters != null)
@@ -78,70 +78,70 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
                 var originalProperties = new Dictionary<string, string>(eventAllParameters);
                 // EventName was set above, so this indexer cannot throw. A null name becomes an
                 // empty string.
-                jsonNode_event.e_name = originalProperties[Constants.EventName] ?? string.Empty;
+                jsonEvent.e_name = originalProperties[Constants.EventName] ?? string.Empty;
                 originalProperties.Remove(Constants.EventName);
 
                 if (originalProperties.ContainsKey(Constants.EventCategory))
                 {
-                    jsonNode_event.e_cat = originalProperties[Constants.EventCategory] ?? string.Empty;
+                    jsonEvent.e_cat = originalProperties[Constants.EventCategory] ?? string.Empty;
                     originalProperties.Remove(Constants.EventCategory);
                 }
                 else
                 {
-                    jsonNode_event.e_cat = string.Empty;
+                    jsonEvent.e_cat = string.Empty;
                 }
 
                 if (originalProperties.ContainsKey(Constants.EventSubCategory))
                 {
-                    jsonNode_event.e_subcat = originalProperties[Constants.EventSubCategory] ?? string.Empty;
+                    jsonEvent.e_subcat = originalProperties[Constants.EventSubCategory] ?? string.Empty;
                     originalProperties.Remove(Constants.EventSubCategory);
                 }
                 else
                 {
-                    jsonNode_event.e_subcat = string.Empty;
+                    jsonEvent.e_subcat = string.Empty;
                 }
 
                 if (originalProperties.ContainsKey(Constants.EventCount))
                 {
-                    jsonNode_event.e_cnt = originalProperties[Constants.EventCount] ?? string.Empty;
+                    jsonEvent.e_cnt = originalProperties[Constants.EventCount] ?? string.Empty;
                     originalProperties.Remove(Constants.EventCount);
                 }
                 else
                 {
                     // The count defaults to "1" when the caller gives no "EventCount".
-                    jsonNode_event.e_cnt = "1";
+                    jsonEvent.e_cnt = "1";
                 }
 
                 if (originalProperties.ContainsKey(Constants.EventPriority))
                 {
-                    jsonNode_event.e_prty = originalProperties[Constants.EventPriority] ?? string.Empty;
+                    jsonEvent.e_prty = originalProperties[Constants.EventPriority] ?? string.Empty;
                     originalProperties.Remove(Constants.EventPriority);
                 }
                 else
                 {
-                    jsonNode_event.e_prty = string.Empty;
+                    jsonEvent.e_prty = string.Empty;
                 }
 
                 if (originalProperties.ContainsKey(Constants.EventTime))
                 {
-                    jsonNode_event.e_time = originalProperties[Constants.EventTime] ?? string.Empty;
+                    jsonEvent.e_time = originalProperties[Constants.EventTime] ?? string.Empty;
                     originalProperties.Remove(Constants.EventTime);
                 }
                 else
                 {
                     // A caller-supplied "EventTime" passes through unchanged; otherwise the
                     // current local time is used.
-                    jsonNode_event.e_time = this.GetDateTimeNow();
+                    jsonEvent.e_time = this.GetDateTimeNow();
                 }
 
                 if (originalProperties.ContainsKey(Constants.EventEndTime))
                 {
-                    jsonNode_event.e_endtime = originalProperties[Constants.EventEndTime] ?? string.Empty;
+                    jsonEvent.e_endtime = originalProperties[Constants.EventEndTime] ?? string.Empty;
                     originalProperties.Remove(Constants.EventEndTime);
                 }
                 else
                 {
-                    jsonNode_event.e_endtime = string.Empty;
+                    jsonEvent.e_endtime = string.Empty;
                 }
 
                 // "priority" (lowercase) is not removed, so it stays in e_data alongside e_prty.
@@ -149,10 +149,10 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
                 {
                     localEventParms[originalProp.Key] = originalProp.Value;
                 }
-                jsonNode_event.e_data = localEventParms;
+                jsonEvent.e_data = localEventParms;
             }
 
-            return new Tuple<string, String>(Constants.events, JsonSerializer.Serialize(jsonNode_event));
+            return new Tuple<string, String>(Constants.events, JsonSerializer.Serialize(jsonEvent));
         }
 
         private EventPriority ParsePriority(string priorityStr)
@@ -186,11 +186,7 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
             // with "-".
             var dateTime = DateTime.Now;
             var offset = GetCurrentTimeZoneOffset();
-            var time = dateTime.ToString(Constants.Formatting.Time);
-
-            var dateTimeNow = dateTime.ToString(Constants.Formatting.Date) + "T" + time + offset;
-
-            return dateTimeNow;
+            return dateTime.ToString(Constants.Formatting.Date) + "T" + dateTime.ToString(Constants.Formatting.Time) + offset;
         }
 
         private string GetCurrentTimeZoneOffset()
@@ -223,19 +219,19 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
 
                 // The major and minor numbers are DWORD values, read as objects and turned into
                 // text with ToString.
-                object value = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentMajorVersionNumber, null);
-                object value2 = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentMinorVersionNumber, null);
+                object majorVersion = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentMajorVersionNumber, null);
+                object minorVersion = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentMinorVersionNumber, null);
 
                 string buildNumber = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentBuildNumber, string.Empty) as string;
 
-                if (value != null)
+                if (majorVersion != null)
                 {
-                    osMajorVersion = value.ToString();
+                    osMajorVersion = majorVersion.ToString();
                 }
 
-                if (value2 != null)
+                if (minorVersion != null)
                 {
-                    osMinorVersion = value2.ToString();
+                    osMinorVersion = minorVersion.ToString();
                 }
 
                 if (!string.IsNullOrEmpty(buildNumber))
@@ -244,7 +240,7 @@ namespace BelreNia.DMCore.LUDP.LUDPEventService
                 }
 
                 // For Win7 / Win8.0 / Win8.1, CurrentMajorVersionNumber is null
-                if (value == null)
+                if (majorVersion == null)
                 {
                     string currentVersion = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.CurrentVersion, string.Empty) as string;
 

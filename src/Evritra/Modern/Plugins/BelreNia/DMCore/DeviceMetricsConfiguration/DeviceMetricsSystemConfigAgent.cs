@@ -51,7 +51,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
 
             _configFileCacheLocation = configFileCacheLocation;
             // The cache file name is fixed. A config saved under any other name is never read.
-            _configFile = Path.Combine(_configFileCacheLocation, "ldiconfig-2.8.xml");
+            _configFile = Path.Combine(_configFileCacheLocation, ConfigFileDownloader.XmlFileName);
 
             // After this first load, getters reload only while _config is still null.
             LoadDeviceMetricsConfigFile();
@@ -129,11 +129,11 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                     // each getter returns its default.
                     if (status == TrustStatus.Trusted)
                     {
-                        XmlSerializer szer = new XmlSerializer(typeof(DeviceMetricsConfig));
+                        XmlSerializer serializer = new XmlSerializer(typeof(DeviceMetricsConfig));
                         // Deserializes the in-memory document that was checked rather than reading
                         // the file again.
                         reader = new XmlNodeReader(doc);
-                        _config = (DeviceMetricsConfig)szer.Deserialize(reader);
+                        _config = (DeviceMetricsConfig)serializer.Deserialize(reader);
                         // Set only on a trusted load; the other branches leave it as it was, which
                         // is null on the first load. A CustomSetting without a Name adds a null
                         // entry.
@@ -206,7 +206,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
         /// <returns>A bool.</returns>
         public bool GetCheckInEventEnabled()
         {
-            bool reportUsageStats = false;
+            bool checkInEventEnabled = false;
 
             try
             {
@@ -215,9 +215,9 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
 
                 if (!string.IsNullOrEmpty(setting))
                 {
-                    if (!bool.TryParse(setting, out reportUsageStats))
+                    if (!bool.TryParse(setting, out checkInEventEnabled))
                     {
-                        reportUsageStats = false;
+                        checkInEventEnabled = false;
                     }
                 }
             }
@@ -226,7 +226,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                 Logger.Log(Logger.LogSeverity.Error, "Exception occured in GetReportUsageStatistics." + ex.Message);
             }
 
-            return reportUsageStats;
+            return checkInEventEnabled;
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
         /// <returns>A bool.</returns>
         public bool GetReportDataToChinaEnabled()
         {
-            bool reportUsageStats = false;
+            bool reportDataToChina = false;
 
             try
             {
@@ -243,9 +243,9 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
 
                 if (!string.IsNullOrEmpty(setting))
                 {
-                    if (!bool.TryParse(setting, out reportUsageStats))
+                    if (!bool.TryParse(setting, out reportDataToChina))
                     {
-                        reportUsageStats = false;
+                        reportDataToChina = false;
                     }
                 }
             }
@@ -254,7 +254,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsConfiguration
                 Logger.Log(Logger.LogSeverity.Error, "Exception occured in GetReportUsageStatistics." + ex.Message);
             }
 
-            return reportUsageStats;
+            return reportDataToChina;
         }
 
         /// <summary>

@@ -355,7 +355,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsSettings
                     {
                         XmlSerializer xmlSerializer = new XmlSerializer(typeof(DeviceMetricsSystemSettings));
                         streamReader = new StreamReader(_systemSettingsFile);
-                        _systemSettings = (DeviceMetricsSystemSettings)xmlSerializer.Deserialize((TextReader)streamReader);
+                        _systemSettings = (DeviceMetricsSystemSettings)xmlSerializer.Deserialize(streamReader);
                     }
                 }
             }

@@ -65,12 +65,9 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsSettings
         /// </summary>
         public ConfigFileSettings()
         {
-            var yesterday = DateTime.MinValue;
-            ConfigFileLastModifieddDate = yesterday.ToString("yyyy-MM-dd");
-            yesterday = DateTime.MinValue;
-            ConfigFileLastDownloadAttemptDate = yesterday.ToString("yyyy-MM-dd");
-            yesterday = DateTime.MinValue;
-            DeviceMetricsLastRunDate = yesterday.ToString("yyyy-MM-dd");
+            ConfigFileLastModifieddDate = DateTime.MinValue.ToString("yyyy-MM-dd");
+            ConfigFileLastDownloadAttemptDate = DateTime.MinValue.ToString("yyyy-MM-dd");
+            DeviceMetricsLastRunDate = DateTime.MinValue.ToString("yyyy-MM-dd");
             ConfigFileUpdateFrequency = 7;
         }
     }
@@ -86,8 +83,7 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore.DeviceMetricsSettings
 
         public BatteryModuleSettings()
         {
-            var yesterday = DateTime.MinValue;
-            BatteryLogFileParsedDate = yesterday.ToString("yyyy-MM-dd");
+            BatteryLogFileParsedDate = DateTime.MinValue.ToString("yyyy-MM-dd");
         }
     }
     [Serializable]
