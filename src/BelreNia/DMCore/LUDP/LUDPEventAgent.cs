@@ -262,27 +262,27 @@ namespace BelreNia.DMCore.LUDP
         /// <summary>
         /// Convert string to unicode
         /// </summary>
-        /// <param name="S"></param>
+        /// <param name="text"></param>
         /// <returns></returns>
-        private string ToUnicode(string S)
+        private string ToUnicode(string text)
         {
             // Throws ArgumentNullException for a null string; the only caller relies on
             // LogEventWaited's catch.
-            byte[] Bytes = new UnicodeEncoding().GetBytes(S);
-            return BytesToString(Bytes);
+            byte[] bytes = new UnicodeEncoding().GetBytes(text);
+            return BytesToString(bytes);
         }
 
         /// <summary>
         /// Convert byte to English string
         /// </summary>
-        /// <param name="Bytes"></param>
+        /// <param name="bytes"></param>
         /// <returns></returns>
-        private string BytesToString(byte[] Bytes)
+        private string BytesToString(byte[] bytes)
         {
-            StreamReader Reader = new StreamReader(new MemoryStream(Bytes));
-            string SReturn = Reader.ReadToEnd();
-            Reader.Close();
-            return SReturn;
+            StreamReader reader = new StreamReader(new MemoryStream(bytes));
+            string result = reader.ReadToEnd();
+            reader.Close();
+            return result;
         }
 
         /// <summary>

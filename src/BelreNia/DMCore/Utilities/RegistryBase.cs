@@ -129,19 +129,19 @@ namespace BelreNia.DMCore.Utilities
 				reg = reg.OpenSubKey(root);
 				if (reg != null)
 				{
-					string[] Str = null;
+					string[] entries = null;
 					if (GetSubKeys)
 					{
-						Str = reg.GetSubKeyNames();
+						entries = reg.GetSubKeyNames();
 					}
 					else
 					{
-						Str = reg.GetValueNames();
+						entries = reg.GetValueNames();
 					}
 					// Gives null instead of an empty array when there are no entries.
-					if (Str != null && Str.Length > 0)
+					if (entries != null && entries.Length > 0)
 					{
-						return Str;
+						return entries;
 					}
 				}
 			}
@@ -294,8 +294,8 @@ namespace BelreNia.DMCore.Utilities
 				if (reg == null)
 					return false;
 
-				var strs = reg.GetValueNames();
-				var it = strs.GetEnumerator();
+				var valueNames = reg.GetValueNames();
+				var it = valueNames.GetEnumerator();
 				while (it.MoveNext())
 				{
 					var sValue = reg.GetValue(it.Current.ToString(), null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
