@@ -44,7 +44,7 @@ namespace BelreNia.DMCore.RealTimeEventModule
             {
                 // If the engine fails to construct, mEvritraCloudAPI stays null and every method
                 // below returns false.
-                string appVersion = Assembly.GetExecutingAssembly()?.GetName().Version.ToString(); ;
+                string appVersion = Assembly.GetExecutingAssembly()?.GetName().Version.ToString();
 
                 mEvritraCloudAPI = new RealTimeEventEngine(mstrAppName, appVersion, mstrAppID);
             }

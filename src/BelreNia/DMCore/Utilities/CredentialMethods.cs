@@ -54,7 +54,7 @@ namespace BelreNia.DMCore.Utilities
         public static string GetUserId()
         {
             string csvMachineId = GetCredential();
-            string userId = string.Empty; ;
+            string userId = string.Empty;
             if (!string.IsNullOrEmpty(csvMachineId))
             {
                if (csvMachineId.Contains(','))
