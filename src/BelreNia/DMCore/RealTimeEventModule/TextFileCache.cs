@@ -102,8 +102,6 @@ namespace BelreNia.DMCore.RealTimeEventModule
                 {
                     sw.WriteLine(index);
                 }
-                IndexLock.ReleaseMutex();
-                indexLocked = false;
             }
             catch (Exception ex)
             {
@@ -135,8 +133,6 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     ClearCache();
                     AddEventsToCache(events);
                 }
-                UpdateCacheLock.ReleaseMutex();
-                updateLocked = false;
             }
             catch (Exception ex)
             {
@@ -183,8 +179,6 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     {
                         Logger.Log(Logger.LogSeverity.Info, "Cache is full");
                     }
-                    CacheLock.ReleaseMutex();
-                    cacheLocked = false;
                 }
                 else
                 {
@@ -243,8 +237,6 @@ namespace BelreNia.DMCore.RealTimeEventModule
                     {
                         Logger.Log(Logger.LogSeverity.Info, "Cache is full");
                     }
-                    CacheLock.ReleaseMutex();
-                    cacheLocked = false;
                 }
                 else
                 {
@@ -320,8 +312,6 @@ namespace BelreNia.DMCore.RealTimeEventModule
                                 }
                             }
                         }
-                        CacheLock.ReleaseMutex();
-                        cacheLocked = false;
                     }
                     else
                     {
